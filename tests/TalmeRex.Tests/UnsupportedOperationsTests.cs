@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
 using Maritz.MMS.Entities.Core;
-using Maritz.MMS.Entities.Performance;
 using MarsFramework;
-using MarsFramework.Entities;
 using Xunit;
 
 namespace TalmeRex.Tests
@@ -13,7 +10,7 @@ namespace TalmeRex.Tests
         [Fact]
         public void OperationsTheProviderLacksAnswerNotImplemented()
         {
-            var data = new ImplementationDataObject { iEvent = new MMSEvent { EventID = Guid.NewGuid() } };
+            var data = Gateway.Call(null);
             using (var service = new TalmeRexPointBankService())
             {
                 var statuses = new Dictionary<string, ServiceStatus>
@@ -29,12 +26,7 @@ namespace TalmeRex.Tests
                     { "TransactionHistoryExtended", service.TransactionHistoryExtended(data).status },
                     { "AccountBalancesByDescription", service.AccountBalancesByDescription(data).status },
                 };
-                string[] notImplemented = ErrorFields.NOT_IMPLEMENTED.Split('|');
-                foreach (var status in statuses)
-                {
-                    Assert.True(int.Parse(notImplemented[0]) == status.Value.StatusCode, status.Key);
-                    Assert.Equal(notImplemented[2], status.Value.StatusMessage);
-                }
+                Assert.All(statuses, status => Gateway.AssertStatus(ErrorFields.NOT_IMPLEMENTED, status.Value));
             }
         }
     }
