@@ -110,7 +110,7 @@ namespace TalmeRex.Tests
             Assert.All(requests, request => Assert.Contains("<password></password>", request));
             Assert.Contains("<PCRPin></PCRPin>", requests[0]);
             Assert.Contains("<Pin></Pin>", requests[1]);
-            Assert.DoesNotContain("1177", log);
+            Assert.DoesNotContain(">1177<", log); // as element text: timestamps and ids in the log can hold the digits
             Assert.DoesNotContain("TalmeRex-StandIn-Pa55", log);
         }
     }
