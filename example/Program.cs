@@ -16,7 +16,7 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
+            if (args.Length < 2 || args.Skip(2).Any(pair => pair.IndexOf('=') < 0))
             {
                 Console.Error.WriteLine("usage: Example.exe <Operation> '<MethodData JSON>' [Code=Value ...]");
                 return 2;

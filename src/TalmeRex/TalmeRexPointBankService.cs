@@ -797,7 +797,7 @@ namespace TalmeRex
             try
             {
                 request = (HttpWebRequest)WebRequest.Create(uri);
-                byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(requestBody);
+                byte[] bytes = Encoding.UTF8.GetBytes(requestBody);
 
                 request.Method = "POST";
                 request.ContentType = "text/xml;charset=\"utf-8\"";
@@ -1767,7 +1767,7 @@ namespace TalmeRex
                                 //Ensure TalmeRex standards are adhered to.
                                 if (item.catalogInformation.catalogItemDescription.Length > 59)
                                 {
-                                    cyrabexLineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription.Substring(0, 58);
+                                    cyrabexLineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription.Substring(0, 59);
                                 }
                                 else
                                 {
@@ -1775,7 +1775,7 @@ namespace TalmeRex
                                 }
                                 if (item.catalogInformation.catalogItemDescription.Length > 30)
                                 {
-                                    cyrabexLineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription.Substring(0, 29);
+                                    cyrabexLineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription.Substring(0, 30);
                                 }
                                 else
                                 {
@@ -2003,7 +2003,7 @@ namespace TalmeRex
                             {
                                 demographicsResponse.participant.contactInformation.contactInformation.contactName.firstName = profile.Customer.PersonName.GivenName[0].ToString();
                             }
-                            if (profile.Customer.PersonName.GivenName != null && profile.Customer.PersonName.Surname != null)
+                            if (profile.Customer.PersonName.Surname != null)
                             {
                                 demographicsResponse.participant.contactInformation.contactInformation.contactName.lastName = profile.Customer.PersonName.Surname.ToString();
                             }

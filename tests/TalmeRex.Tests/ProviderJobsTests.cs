@@ -41,6 +41,11 @@ namespace TalmeRex.Tests
             Assert.Equal("314-555-0142", contact.contactNumbers.Single().phoneNumber);
             Assert.Equal(PhoneType.Home, contact.contactNumbers.Single().phoneType);
             Assert.Equal("ada.lovelace@example.com", contact.emailAddress);
+
+            // a surname outside ASCII reaches the provider as written
+            AccountInfoSearchResult accented = service.AccountInfo(Call(new ParticipantIdentity { accountIdentifier = "700100203", accountPassword = "6406" }, "Surname=Gödel"));
+            AssertStatus(ErrorFields.SUCCESS, accented.status);
+            Assert.Equal("Gödel", accented.participant.contactInformation.contactInformation.contactName.lastName);
         }
 
         [Fact]
