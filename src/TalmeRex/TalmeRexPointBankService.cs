@@ -224,7 +224,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                ReturnPointsSearchResult returnPointsSearchResult = (ReturnPointsSearchResult)null;
+                ReturnPointsSearchResult returnPointsSearchResult = null;
                 if (returnPointsSearchResult == null)
                     returnPointsSearchResult = new ReturnPointsSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -246,7 +246,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                ReversePointsSearchResult pointsSearchResult = (ReversePointsSearchResult)null;
+                ReversePointsSearchResult pointsSearchResult = null;
                 if (pointsSearchResult == null)
                     pointsSearchResult = new ReversePointsSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -268,7 +268,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                TransactionSearchResult transactionSearchResult = (TransactionSearchResult)null;
+                TransactionSearchResult transactionSearchResult = null;
                 if (transactionSearchResult == null)
                     transactionSearchResult = new TransactionSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -290,7 +290,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                HoldPointsSearchResult holdPointsSearchResult = (HoldPointsSearchResult)null;
+                HoldPointsSearchResult holdPointsSearchResult = null;
                 if (holdPointsSearchResult == null)
                     holdPointsSearchResult = new HoldPointsSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -312,7 +312,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                ServiceStausSearchResult servicePointSearchResult = (ServiceStausSearchResult)null;
+                ServiceStausSearchResult servicePointSearchResult = null;
                 if (servicePointSearchResult == null)
                     servicePointSearchResult = new ServiceStausSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -362,7 +362,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                TransactionExtendedSearchResult servicePointSearchResult = (TransactionExtendedSearchResult)null;
+                TransactionExtendedSearchResult servicePointSearchResult = null;
                 if (servicePointSearchResult == null)
                     servicePointSearchResult = new TransactionExtendedSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -385,7 +385,7 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                AccountBalancesByDescriptionSearchResult servicePointSearchResult = (AccountBalancesByDescriptionSearchResult)null;
+                AccountBalancesByDescriptionSearchResult servicePointSearchResult = null;
                 if (servicePointSearchResult == null)
                     servicePointSearchResult = new AccountBalancesByDescriptionSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -455,7 +455,7 @@ namespace TalmeRex
         {
             try
             {
-                this.providerEvent.EndDateTime = new DateTime?(DateTime.Now);
+                this.providerEvent.EndDateTime = DateTime.Now;
                 this.providerEvent.Mode = mode;
                 EventServiceHelper.CreateEvent(this.providerEvent as MMSEvent);
             }
