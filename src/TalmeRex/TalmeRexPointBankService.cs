@@ -312,16 +312,16 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                ServiceStausSearchResult servicePointSearchResult = null;
-                if (servicePointSearchResult == null)
-                    servicePointSearchResult = new ServiceStausSearchResult();
+                ServiceStausSearchResult serviceStatusSearchResult = null;
+                if (serviceStatusSearchResult == null)
+                    serviceStatusSearchResult = new ServiceStausSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 dictionary.Add("ExternalServiceCallName", "TalmeRex");
                 dictionary.Add("ErrorCode", this.GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE).ToString());
                 dictionary.Add("ErrorDescription", "ProcessingError");
-                servicePointSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
+                serviceStatusSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, ex, AppDomain.CurrentDomain.FriendlyName, Severity.Error);
-                return servicePointSearchResult;
+                return serviceStatusSearchResult;
             }
         }
 
@@ -362,16 +362,16 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                TransactionExtendedSearchResult servicePointSearchResult = null;
-                if (servicePointSearchResult == null)
-                    servicePointSearchResult = new TransactionExtendedSearchResult();
+                TransactionExtendedSearchResult transactionExtendedSearchResult = null;
+                if (transactionExtendedSearchResult == null)
+                    transactionExtendedSearchResult = new TransactionExtendedSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 dictionary.Add("ExternalServiceCallName", "TalmeRex");
                 dictionary.Add("ErrorCode", this.GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE).ToString());
                 dictionary.Add("ErrorDescription", "ProcessingError");
-                servicePointSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
+                transactionExtendedSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, ex, AppDomain.CurrentDomain.FriendlyName, Severity.Error);
-                return servicePointSearchResult;
+                return transactionExtendedSearchResult;
             }
         }
 
@@ -385,16 +385,16 @@ namespace TalmeRex
             }
             catch (Exception ex)
             {
-                AccountBalancesByDescriptionSearchResult servicePointSearchResult = null;
-                if (servicePointSearchResult == null)
-                    servicePointSearchResult = new AccountBalancesByDescriptionSearchResult();
+                AccountBalancesByDescriptionSearchResult balancesByDescriptionSearchResult = null;
+                if (balancesByDescriptionSearchResult == null)
+                    balancesByDescriptionSearchResult = new AccountBalancesByDescriptionSearchResult();
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 dictionary.Add("ExternalServiceCallName", "TalmeRex");
                 dictionary.Add("ErrorCode", this.GetStatusCodeFromErrorMessage(ErrorFields.PROCESS_FAILURE).ToString());
                 dictionary.Add("ErrorDescription", "ProcessingError");
-                servicePointSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
+                balancesByDescriptionSearchResult.status = this.PopulateStatus(ErrorFields.PROCESS_FAILURE, dictionary, true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.marsEvent, ex, AppDomain.CurrentDomain.FriendlyName, Severity.Error);
-                return servicePointSearchResult;
+                return balancesByDescriptionSearchResult;
             }
         }
         #endregion
@@ -581,21 +581,21 @@ namespace TalmeRex
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="pointBalanceFailureResponse"></param>
+        /// <param name="failureResponse"></param>
         /// <returns></returns>
-        private ServiceStatus GetMarsStatusFromCYRABEXResponse(object[] pointBalanceFailureResponse)
+        private ServiceStatus GetMarsStatusFromCYRABEXResponse(object[] failureResponse)
         {
             ServiceStatus serviceCallStatus = null;
 
             TalmeRexProviderObjects.ProfileReadRS.ErrorType[] profileFailureResponse = null;
             TalmeRexProviderObjects.PurchaseItemRS.ErrorType[] purchaseItemFailureResponse = null;
-            if (pointBalanceFailureResponse.GetType().GetElementType() == typeof(TalmeRexProviderObjects.ProfileReadRS.ErrorType))
+            if (failureResponse.GetType().GetElementType() == typeof(TalmeRexProviderObjects.ProfileReadRS.ErrorType))
             {
-                profileFailureResponse = pointBalanceFailureResponse.Where(x => x != null).Select(x => (TalmeRexProviderObjects.ProfileReadRS.ErrorType)x).ToArray();
+                profileFailureResponse = failureResponse.Where(x => x != null).Select(x => (TalmeRexProviderObjects.ProfileReadRS.ErrorType)x).ToArray();
             }
-            else if (pointBalanceFailureResponse.GetType().GetElementType() == typeof(TalmeRexProviderObjects.PurchaseItemRS.ErrorType))
+            else if (failureResponse.GetType().GetElementType() == typeof(TalmeRexProviderObjects.PurchaseItemRS.ErrorType))
             {
-                purchaseItemFailureResponse = pointBalanceFailureResponse.Where(x => x != null).Select(x => (TalmeRexProviderObjects.PurchaseItemRS.ErrorType)x).ToArray();
+                purchaseItemFailureResponse = failureResponse.Where(x => x != null).Select(x => (TalmeRexProviderObjects.PurchaseItemRS.ErrorType)x).ToArray();
             }
 
             try
@@ -706,8 +706,8 @@ namespace TalmeRex
                 XElement contentNode = ParseResponse(pointBalanceResponse, "PointBalance");
                 if (contentNode != null)
                 {
-                    XmlSerializer ShooResponseSerializer = new XmlSerializer(typeof(OTA_ProfileReadRS));
-                    cyrabexPointBalanceResponse = (OTA_ProfileReadRS)ShooResponseSerializer.Deserialize(contentNode.CreateReader());
+                    XmlSerializer responseSerializer = new XmlSerializer(typeof(OTA_ProfileReadRS));
+                    cyrabexPointBalanceResponse = (OTA_ProfileReadRS)responseSerializer.Deserialize(contentNode.CreateReader());
                 }
                 else
                 {
@@ -747,29 +747,29 @@ namespace TalmeRex
         {
             XDocument xdoc = XDocument.Parse(soapResponse, LoadOptions.None);
 
-            XNamespace mitsSoapNs = "http://schemas.xmlsoap.org/soap/envelope/";
-            XNamespace mitsResponseNs = "http://www.opentravel.org/OTA/2003/05";
+            XNamespace soapNs = "http://schemas.xmlsoap.org/soap/envelope/";
+            XNamespace responseNs = "http://www.opentravel.org/OTA/2003/05";
             XElement serviceResult = null;
             if (xdoc != null)
             {
                 if ((serviceType == "AccountInfo") || (serviceType == "Demographics") || (serviceType == "PointBalance"))
                 {
-                    if (xdoc.Element(mitsSoapNs + "Envelope") != null && xdoc.Element(mitsSoapNs + "Envelope").Element(mitsSoapNs + "Body") != null)
+                    if (xdoc.Element(soapNs + "Envelope") != null && xdoc.Element(soapNs + "Envelope").Element(soapNs + "Body") != null)
                     {
-                        serviceResult = xdoc.Element(mitsSoapNs + "Envelope").Element(mitsSoapNs + "Body").Element(mitsResponseNs + "OTA_ProfileReadRS");
+                        serviceResult = xdoc.Element(soapNs + "Envelope").Element(soapNs + "Body").Element(responseNs + "OTA_ProfileReadRS");
                     }
                 }
                 else if (serviceType == "RedeemPoints")
                 {
-                    if (xdoc.Element(mitsSoapNs + "Envelope") != null && xdoc.Element(mitsSoapNs + "Envelope").Element(mitsSoapNs + "Body") != null)
+                    if (xdoc.Element(soapNs + "Envelope") != null && xdoc.Element(soapNs + "Envelope").Element(soapNs + "Body") != null)
                     {
-                        serviceResult = xdoc.Element(mitsSoapNs + "Envelope").Element(mitsSoapNs + "Body").Element(mitsResponseNs + "OTA_PurchaseItemRS");
+                        serviceResult = xdoc.Element(soapNs + "Envelope").Element(soapNs + "Body").Element(responseNs + "OTA_PurchaseItemRS");
                     }
                 }
             }
             return serviceResult;
         }
-        private string CreateSOAPEnvelope(object pointBalanceRequest)
+        private string CreateSOAPEnvelope(object cyrabexRequest)
         {
             //AuthHeader object holds Credentials from Config
             authentication soapAccessInfo = new authentication();
@@ -777,7 +777,7 @@ namespace TalmeRex
             Byte[] encryptedPasswordBytes = Convert.FromBase64String(ConfigurationManager.AppSettings["Password"].ToString());
             soapAccessInfo.password = AESEncryptionDecryption.DecryptStringFromBytes_Aes(encryptedPasswordBytes);
 
-            return BuildSOAPEnvelope(pointBalanceRequest, soapAccessInfo);
+            return BuildSOAPEnvelope(cyrabexRequest, soapAccessInfo);
         }
 
         private string GetCYRABEXResponseFromRequest(object cyrabexRequest, string uri, string requestBody)
@@ -842,10 +842,10 @@ namespace TalmeRex
         /// <summary>
         /// Build the complete SOAP Envelope with header
         /// </summary>
-        /// <param name="ihgrequest">Request object defined by TalmeRex (i.e OTA_ReadRQ)</param>
+        /// <param name="cyrabexRequest">Request object defined by TalmeRex (i.e OTA_ReadRQ)</param>
         /// <param name="soapHeader">AuthHeader SOAP Header written separately</param>
         /// <returns></returns>
-        private string BuildSOAPEnvelope(object ihgrequest, authentication soapHeader)
+        private string BuildSOAPEnvelope(object cyrabexRequest, authentication soapHeader)
         {
             StringBuilder xmlRequestData = new StringBuilder();
             try
@@ -855,7 +855,7 @@ namespace TalmeRex
                 xmlRequestData.Append(XmlHelper.ObjectToXml<authentication>(soapHeader) + "\n");
                 xmlRequestData.Append("</Header>\n");
                 xmlRequestData.Append("<Body>\n");
-                xmlRequestData.Append(XmlHelper.ObjectToXml<object>(ihgrequest) + "\n");
+                xmlRequestData.Append(XmlHelper.ObjectToXml<object>(cyrabexRequest) + "\n");
                 xmlRequestData.Append("</Body>\n");
                 xmlRequestData.Append("</Envelope>");
             }
@@ -1661,8 +1661,8 @@ namespace TalmeRex
                 XElement contentNode = ParseResponse(rawResponse, "RedeemPoints");
                 if (contentNode != null)
                 {
-                    XmlSerializer ShooResponseSerializer = new XmlSerializer(typeof(OTA_PurchaseItemRS));
-                    cyrabexPurchaseItemResponse = (OTA_PurchaseItemRS)ShooResponseSerializer.Deserialize(contentNode.CreateReader());
+                    XmlSerializer responseSerializer = new XmlSerializer(typeof(OTA_PurchaseItemRS));
+                    cyrabexPurchaseItemResponse = (OTA_PurchaseItemRS)responseSerializer.Deserialize(contentNode.CreateReader());
                 }
                 else
                 {
