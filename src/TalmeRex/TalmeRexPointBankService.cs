@@ -507,7 +507,6 @@ namespace TalmeRex
         /// <param name="pointBalanceResponse"></param>
         private void ProcessPointBalanceResponse(OTA_ReadRQ cyrabexRequest, ref PointBalanceSearchResult pointBalanceResponse)
         {
-            MemberShip memberShip = new MemberShip();
             try
             {
                 ServiceStatus serviceCallStatus;
@@ -1004,7 +1003,6 @@ namespace TalmeRex
             OTA_ProfileReadRS cyrabexAccountInfoResponse;
             ServiceStatus serviceCallStatus;
             AccountInfoSearchResult accountInfoResponse = new AccountInfoSearchResult();
-            MemberShip memberShip = new MemberShip();
             try
             {
                 cyrabexAccountInfoResponse = InvokeCYRABEXForAccountInfo(TalmeRexAccountInfoRequest, out serviceCallStatus);
@@ -1930,7 +1928,6 @@ namespace TalmeRex
         /// <param name="pParticipantInfoRequest"></param>
         private DemographicsSearchResult ProcessDemographicsResponse(OTA_ReadRQ pParticipantInfoRequest)
         {
-            MemberShip memberShip = new MemberShip();
             ServiceStatus serviceCallStatus;
             OTA_ProfileReadRS cyrabexUserInformationResponse;
             DemographicsSearchResult demographicsResponse = new DemographicsSearchResult();

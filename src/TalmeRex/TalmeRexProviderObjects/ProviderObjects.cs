@@ -16,13 +16,6 @@ namespace TalmeRex.TalmeRexProviderObjects
         public string password { get; set; }
     }
 
-    /// <summary>
-    /// TPA extension of a profile that holds the points balance
-    /// </summary>
-    public class MemberShip
-    {
-    }
-
     [XmlType(Namespace = OTA.Namespace)]
     public class POS
     {
