@@ -997,15 +997,15 @@ namespace TalmeRex
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="TalmeRexAccountInfoRequest"></param>
-        private AccountInfoSearchResult ProcessAccountInfoResponse(OTA_ReadRQ TalmeRexAccountInfoRequest)
+        /// <param name="cyrabexAccountInfoRequest"></param>
+        private AccountInfoSearchResult ProcessAccountInfoResponse(OTA_ReadRQ cyrabexAccountInfoRequest)
         {
             OTA_ProfileReadRS cyrabexAccountInfoResponse;
             ServiceStatus serviceCallStatus;
             AccountInfoSearchResult accountInfoResponse = new AccountInfoSearchResult();
             try
             {
-                cyrabexAccountInfoResponse = InvokeCYRABEXForAccountInfo(TalmeRexAccountInfoRequest, out serviceCallStatus);
+                cyrabexAccountInfoResponse = InvokeCYRABEXForAccountInfo(cyrabexAccountInfoRequest, out serviceCallStatus);
                 if (serviceCallStatus.StatusCode == GetStatusCodeFromErrorMessage(ErrorFields.SUCCESS))
                 {
                     TalmeRexProviderObjects.ProfileReadRS.ErrorsType errors = null;
@@ -1214,10 +1214,10 @@ namespace TalmeRex
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="TalmeRexAccountInfoRequest"></param>
+        /// <param name="cyrabexAccountInfoRequest"></param>
         /// <param name="serviceCallStatus"></param>
         /// <returns></returns>
-        private OTA_ProfileReadRS InvokeCYRABEXForAccountInfo(OTA_ReadRQ TalmeRexAccountInfoRequest, out ServiceStatus serviceCallStatus)
+        private OTA_ProfileReadRS InvokeCYRABEXForAccountInfo(OTA_ReadRQ cyrabexAccountInfoRequest, out ServiceStatus serviceCallStatus)
         {
 
             OTA_ProfileReadRS cyrabexAccountInfoResponse = null;
@@ -1234,10 +1234,10 @@ namespace TalmeRex
             {
                 this.InitializeProviderEvent(this.marsEvent, "FullMemberProfile");
 
-                string requestBody = CreateSOAPEnvelope(TalmeRexAccountInfoRequest);
+                string requestBody = CreateSOAPEnvelope(cyrabexAccountInfoRequest);
                 EventServiceHelper.MakeLogEntry("Sending AccountInfoRequest to TalmeRex", this.providerEvent, AppDomain.CurrentDomain.FriendlyName, MaskSensitiveInfo(requestBody), Severity.Information);
                 this.providerEvent.StartDateTime = DateTime.Now;
-                accountInfoResponse = GetCYRABEXResponseFromRequest(TalmeRexAccountInfoRequest, uri, requestBody);
+                accountInfoResponse = GetCYRABEXResponseFromRequest(cyrabexAccountInfoRequest, uri, requestBody);
                 this.UpdateProviderEvent(Mode.Success);
                 XElement contentNode = ParseResponse(accountInfoResponse, "AccountInfo");
                 if (contentNode != null)
